@@ -173,19 +173,19 @@ namespace KNmAcadmBD
 
         public Object AS_DataRequest(string ProviderName, Object Data)
         {
-            object[] dataInc;
-            // Any non-DBNull value must already be an object[], or the cast throws
-            // InvalidCastException, which the final clause reports. DBNull is sent as { "" }.
-            if (Data is DBNull == false)
-                dataInc = (object[])Data;
-            else
-            {
-                dataInc = new object[1];
-                dataInc[0] = "";
-            }
-
+            object[] dataInc = null;
             try
             {
+                // Any non-DBNull value must already be an object[], or the cast throws
+                // InvalidCastException, which the final clause reports. DBNull is sent as { "" }.
+                if (Data is DBNull == false)
+                    dataInc = (object[])Data;
+                else
+                {
+                    dataInc = new object[1];
+                    dataInc[0] = "";
+                }
+
                 return com.AS_DataRequest(ProviderName, dataInc);
             }
             catch (FaultException ex)

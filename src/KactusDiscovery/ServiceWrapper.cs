@@ -1,0 +1,20 @@
+using System.ServiceModel;
+
+namespace KactusDiscovery
+{
+    /// <summary>
+    /// Builds a WCF client channel of contract T to the service valueB on the server valueA
+    /// (host:port), over net.tcp, which carries the session that the contract requires.
+    /// </summary>
+    public class ServiceWrapper<T>
+    {
+        public ServiceWrapper(string valueA, string valueB)
+        {
+            var factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
+                new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
+            Channel = factory.CreateChannel();
+        }
+
+        public T Channel { get; private set; }
+    }
+}
