@@ -1,5 +1,5 @@
-// Plays a COM client's part: creates KNmAcadm as a client would through its ProgId and makes
-// the calls of a short session against the application server.
+// Plays a COM client's part (there is no COM here, so it creates KNmAcadm directly rather than by
+// its ProgId) and makes the calls of a short session against the application server.
 using System;
 using System.Runtime.InteropServices;
 using KNmAcadmBD;
