@@ -47,6 +47,7 @@ namespace AppServer
                 : Convert.ToString(v, CultureInfo.InvariantCulture)));
         }
 
+        /// <summary>Prints the call; refuses any call but ProgramLogin in a session with no login.</summary>
         void Received(string operation, params object[] values)
         {
             Console.WriteLine(operation + " " + Describe(values));
