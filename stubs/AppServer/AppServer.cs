@@ -32,7 +32,7 @@ namespace AppServer
         static void Main(string[] args)
         {
             var host = Open(int.Parse(args[0]), args[1], args.Skip(2).ToArray());
-            Console.WriteLine("AppServer listening on net.tcp://localhost:" + args[0] + "/" + args[1] +
+            Console.WriteLine("AppServer listening on " + host.Description.Endpoints[0].Address +
                 " with providers " + string.Join(", ", providers) + "; Enter stops it");
             if (Console.ReadLine() == null)
                 Thread.Sleep(Timeout.Infinite);
@@ -63,8 +63,9 @@ namespace AppServer
 
         public int ProgramLogin(object[] pDataIN, out object[] pDataOUT, out string pStError)
         {
-            Received("ProgramLogin", pDataIN.FirstOrDefault());
-            string name = Convert.ToString(pDataIN.FirstOrDefault());
+            object first = pDataIN.FirstOrDefault();
+            Received("ProgramLogin", first);
+            string name = Convert.ToString(first);
             if (name == "")
             {
                 pDataOUT = new object[0];

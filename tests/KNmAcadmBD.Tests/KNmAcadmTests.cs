@@ -29,7 +29,7 @@ public class KNmAcadmTests : IDisposable
         listener.Start();
         port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        host = AppService.Open(port, Service, "EMPLEADOS", "CARGOS");
+        OpenHost();
         Console.SetOut(received);
         acadm.Set_Appserver("localhost:" + port, Service);
     }
@@ -45,10 +45,15 @@ public class KNmAcadmTests : IDisposable
         return acadm.ProgramLogin(new object[] { user, "secreto" }, out data, out error);
     }
 
+    void OpenHost()
+    {
+        host = AppService.Open(port, Service, "EMPLEADOS", "CARGOS");
+    }
+
     void LoseSession()
     {
         host.Close();
-        host = AppService.Open(port, Service, "EMPLEADOS", "CARGOS");
+        OpenHost();
     }
 
     [Fact]
