@@ -65,7 +65,8 @@ namespace KNmAcadmBD
             // be replayed on it before the failed call is retried.
             Set_Appserver(g_valueA, g_valueB);
             // This replays the last input passed to ProgramLogin. A result of 1 becomes a
-            // COMException carrying the server's error text, and the retry never runs.
+            // COMException carrying the server's error text, or the transport failure's, and the
+            // retry never runs.
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new COMException(g_Txterror);
         }
@@ -104,14 +105,11 @@ namespace KNmAcadmBD
                 else
                     return ret;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
+                // The server may already have applied the delta, so it is not sent again.
                 InicializaServer();
-                object ret = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out  ErrorCount, ref OwnerData);
-                if (ret == null)
-                    return DBNull.Value;
-                else
-                    return ret;
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -342,17 +340,17 @@ namespace KNmAcadmBD
             }
             catch (CommunicationException ex)
             {
-                // On a transport failure or timeout, this returns 0 with the message in p_txtError
-                // instead of throwing. It only throws for a COMException on a result of 1.
+                // On a transport failure or timeout, this returns 1 with the message in p_txtError
+                // instead of throwing, as for a refused login, so InicializaServer throws it.
                 p_data_out = 0;
                 p_txtError = ex.Message;                
-                return 0;
+                return 1;
             }
             catch (TimeoutException ex)
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;                
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {
@@ -549,14 +547,11 @@ namespace KNmAcadmBD
                 pDataOUT = pDataOUTC;
                 return ret;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
+                // The server may already have run the statement, so it is not sent again.
                 InicializaServer();
-                object[] pDataINC = (object[])pDataIN;
-                object[] pDataOUTC;
-                int ret = com.EjecutarSQL(pDataINC, out pDataOUTC, out pStError);
-                pDataOUT = pDataOUTC;
-                return ret;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

@@ -62,6 +62,9 @@ public class KNmAcadmTests : IDisposable
         Assert.Equal(0, LogIn("ana"));
         Assert.Equal(new object[] { "ana" }, data);
         Assert.Equal("", error);
+        LoseSession();
+        Assert.Equal(1, LogIn("ana"));
+        Assert.NotEqual("", error);
     }
 
     [Fact]
@@ -146,13 +149,28 @@ public class KNmAcadmTests : IDisposable
     {
         LogIn("ana");
         LoseSession();
-        Assert.Equal(1, acadm.EjecutarSQL(new object[] { "SELECT 1" }, out data, out error));
-        Assert.Equal(new object[] { "SELECT 1" }, data);
+        parameters = 5;
+        Assert.Equal("\"\" {5}", acadm.AS_GetRecords("EMPLEADOS", -1, out count, 0, "", ref parameters, ref owner));
         Assert.Equal(2, Regex.Matches(received.ToString(), "ProgramLogin \"ana\"").Count);
         LoseSession();
         var ex = Assert.Throws<COMException>(() => acadm.Generic(new object[] { "x" }, out data));
         Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", ex.Message);
         acadm.Dispose();
+    }
+
+    [Fact]
+    public void WritesThatTimeOutAreNotSentAgain()
+    {
+        LogIn("ana");
+        LoseSession();
+        var ex = Assert.Throws<COMException>(() => acadm.EjecutarSQL(new object[] { "INSERT" }, out data, out error));
+        Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", ex.Message);
+        LoseSession();
+        ex = Assert.Throws<COMException>(() => acadm.AS_ApplyUpdates("EMPLEADOS", "delta", 0, out count, ref owner));
+        Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", ex.Message);
+        Assert.DoesNotContain("EjecutarSQL", received.ToString());
+        Assert.DoesNotContain("AS_ApplyUpdates", received.ToString());
+        Assert.Equal(1, acadm.EjecutarSQL(new object[] { "INSERT" }, out data, out error));
     }
 
     [Fact]
