@@ -14,6 +14,7 @@ public class KNmAcadmTests : IDisposable
 {
     const string Service = "KNmAcadmWCF";
     const string Refused = "Login refused: the user is empty";
+    const string Inactivity = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
     readonly int port;
     readonly TextWriter console = Console.Out;
     readonly StringWriter received = new StringWriter();
@@ -154,7 +155,7 @@ public class KNmAcadmTests : IDisposable
         Assert.Equal(2, Regex.Matches(received.ToString(), "ProgramLogin \"ana\"").Count);
         LoseSession();
         var ex = Assert.Throws<COMException>(() => acadm.Generic(new object[] { "x" }, out data));
-        Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", ex.Message);
+        Assert.EndsWith(Inactivity, ex.Message);
         acadm.Dispose();
     }
 
@@ -164,10 +165,10 @@ public class KNmAcadmTests : IDisposable
         LogIn("ana");
         LoseSession();
         var ex = Assert.Throws<COMException>(() => acadm.EjecutarSQL(new object[] { "INSERT" }, out data, out error));
-        Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", ex.Message);
+        Assert.EndsWith(Inactivity, ex.Message);
         LoseSession();
         ex = Assert.Throws<COMException>(() => acadm.AS_ApplyUpdates("EMPLEADOS", "delta", 0, out count, ref owner));
-        Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", ex.Message);
+        Assert.EndsWith(Inactivity, ex.Message);
         Assert.DoesNotContain("EjecutarSQL", received.ToString());
         Assert.DoesNotContain("AS_ApplyUpdates", received.ToString());
         Assert.Equal(1, acadm.EjecutarSQL(new object[] { "INSERT" }, out data, out error));
