@@ -44,8 +44,8 @@ namespace KNmAcadmBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_server;
+        private string g_service;
         /// <summary>
         /// This text is sent in place of the exception's own message for timeouts and for some
         /// transport failures.
@@ -63,7 +63,7 @@ namespace KNmAcadmBD
         {
             // The contract requires a session, so a new channel has no login state. Login has to
             // be replayed on it before the failed call is retried.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_server, g_service);
             // This replays the last input passed to ProgramLogin. A result of 1 becomes a
             // COMException carrying the server's error text, or the transport failure's, and the
             // retry never runs.
@@ -72,8 +72,8 @@ namespace KNmAcadmBD
         }
         public void Set_Appserver(string valueA, string valueB)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_server = valueA;
+            g_service = valueB;
             // Storing both values lets InicializaServer rebuild the channel with the same settings
             // after a failure. Replacing com here starts a new session, so any earlier login does
             // not carry over to it.
@@ -129,17 +129,17 @@ namespace KNmAcadmBD
                 Params = "";
             }
 
-            object[] dataInc2;
+            object[] dataInc;
             if (Params is object[] && !(Params is DBNull))
-                dataInc2 = (object[])Params;
+                dataInc = (object[])Params;
             else
             {
-                dataInc2 = new object[1];
-                dataInc2[0] = Params;
+                dataInc = new object[1];
+                dataInc[0] = Params;
             }
             try
             {
-                object ret = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref dataInc2, ref OwnerData);
+                object ret = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref dataInc, ref OwnerData);
                 // The caller's Params is always reset to "" after a successful call. The array
                 // updated by the service is not copied back.
                 Params = "";
@@ -152,14 +152,14 @@ namespace KNmAcadmBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                object ret = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref dataInc2, ref OwnerData);
+                object ret = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref dataInc, ref OwnerData);
                 Params = "";
                 return ret;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                object ret = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref dataInc2, ref OwnerData);
+                object ret = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref dataInc, ref OwnerData);
                 Params = "";
                 return ret;
             }
