@@ -77,8 +77,7 @@ namespace KNmAcadmBD
             // Storing both values lets InicializaServer rebuild the channel with the same settings
             // after a failure. Replacing com here starts a new session, so any earlier login does
             // not carry over to it.
-            var factory = new KactusDiscovery.ServiceWrapper<IKNmAcadmWCF>(valueA, valueB);
-            com = factory.Channel;
+            com = new KactusDiscovery.ServiceWrapper<IKNmAcadmWCF>(valueA, valueB).Channel;
         }
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -130,7 +129,7 @@ namespace KNmAcadmBD
             }
 
             object[] dataInc;
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
                 dataInc = (object[])Params;
             else
             {
@@ -396,8 +395,7 @@ namespace KNmAcadmBD
         {
             try
             {
-                DateTime ret = com.BuscarFechaServidor();
-                return ret;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException ex)
             {
@@ -478,8 +476,7 @@ namespace KNmAcadmBD
             {
                 object[] pDataINC = (object[])pDataIN;
 
-                int ret = com.GenerarRMT(pDataINC);
-                return ret;
+                return com.GenerarRMT(pDataINC);
             }
             catch (FaultException ex)
             {
